@@ -876,7 +876,7 @@ internal static class HudController
         // stays fixed to world axes.
         if (yaw != 0f)
         {
-            float a = -yaw * Mathf.Deg2Rad;
+            float a = yaw * Mathf.Deg2Rad;
             float cos = Mathf.Cos(a);
             float sin = Mathf.Sin(a);
             float rx = dx * cos - dz * sin;
