@@ -334,6 +334,7 @@ namespace UnityEngine
         /// <summary>Destroys every object, as a fresh scene would.</summary>
         public static void Reset()
         {
+            foreach (GameObject go in GameObject._all.ToList()) Object.DestroyImmediate(go);
             foreach (Object o in Object._live.ToList()) Object.DestroyImmediate(o);
             _coroutines.Clear();
         }
