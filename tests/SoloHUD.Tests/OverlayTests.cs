@@ -50,9 +50,19 @@ public class OverlayTests
             "This room  $2,000\nMonsters (4 types, 5 total)\n  [D3] Stalker x1 (1 active)\n  [D2] Crawler x1 (1 active)\n" +
             "  [D1] Imp x2 (1 active)\n  [D1] Wisp x1 (1 active)\n", Host.Text("InfoText"));
 
+        Assert.False(Host.Part<RawImage>("InfoBg").enabled);  // opacity 0: no plate
+
+        Plugin.PanelOpacity.Value = 0.5f;
         Plugin.ShowMapValue.Value = Plugin.ShowLooseValue.Value = Plugin.ShowRoomValue.Value = false;
+        Plugin.ShowRadar.Value = false;
         Host.Frames(1);
         Assert.StartsWith("Monsters", Host.Text("InfoText"));
+        Assert.Equal(0.5f, Host.Part<RawImage>("InfoBg").color.a);
+        Assert.False(Host.Part<RawImage>("Radar").gameObject.activeSelf);
+        Plugin.ShowInfoPanel.Value = false;
+        Host.Frames(1);
+        Assert.Null(Host.Text("InfoText"));
+        Plugin.ShowInfoPanel.Value = true;
         RunManager.instance.levelCurrent = null; // back in the lobby
         Host.Frames(20);
         Assert.Null(Host.Text("InfoText"));
