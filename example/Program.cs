@@ -13,7 +13,12 @@ using UnityEngine.InputSystem;
 using UnityEngine.UI;
 
 string root = Path.Combine(AppContext.BaseDirectory, "BepInEx");
-if (Directory.Exists(root)) Directory.Delete(root, true); // a fresh install on each run
+string lang = Path.Combine(AppContext.BaseDirectory, "lang");
+foreach (string dir in new[] { root, lang })
+    if (Directory.Exists(dir)) Directory.Delete(dir, true); // a fresh install on each run
+// The player has switched on WriteTranslationList in the config file before starting the game.
+Directory.CreateDirectory(Path.Combine(root, "config"));
+File.WriteAllText(Path.Combine(root, "config", Plugin.Guid + ".cfg"), "[General]\nWriteTranslationList = true\n");
 ExampleLevel.LoadPlugin(root);
 var level = new ExampleLevel();
 
@@ -59,6 +64,15 @@ Rows(page);
 Console.WriteLine($"Entries: ToggleKey={Plugin.ToggleKey.Value} MonsterListKey={Plugin.MonsterListKey.Value}");
 level.ClosePage(page);
 Press(Key.F2, "Page closed; F2 pressed");
+Press(Key.F2, "F2 pressed again");
+
+// A translator picks German and gives some of its lines; the rest stay English.
+File.WriteAllText(Path.Combine(lang, "German.txt"),
+    "# SoloHUD, German\nMap Value=Kartenwert\nStill out=Noch draußen\nMonsters ({0} types, {1} total)=Monster ({0} Arten, {1} gesamt)\n");
+File.WriteAllText(Path.Combine(lang, "language.txt"), "German\n");
+Step(70, "lang/language.txt names German");
+Console.WriteLine($"lang/_english.txt lists {File.ReadAllLines(Path.Combine(lang, "_english.txt")).Length} lines shown, e.g. " +
+                  File.ReadAllLines(Path.Combine(lang, "_english.txt"))[0]);
 return;
 
 void Press(Key key, string title)

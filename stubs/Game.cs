@@ -151,16 +151,10 @@ public class MenuSlider : MonoBehaviour
     public TextMeshProUGUI elementNameText, segmentText, segmentMaskText;
 
     private void Start() => currentValue = startValue + Mathf.RoundToInt(settingsValue * (endValue - startValue));
-    public void OnIncrease() => Move(buttonSegmentJump);
-    public void OnDecrease() => Move(-buttonSegmentJump);
+    public void OnIncrease() => currentValue = Mathf.Clamp(currentValue + buttonSegmentJump, startValue, endValue);
+    public void OnDecrease() => currentValue = Mathf.Clamp(currentValue - buttonSegmentJump, startValue, endValue);
     /// <summary>No bar is drawn here.</summary>
     public void SetBarScaleInstant() { }
-
-    private void Move(int by)
-    {
-        currentValue = Mathf.Clamp(currentValue + by, startValue, endValue);
-        onChange.Invoke();
-    }
 }
 
 /// <summary>Two options; selectedOption is the stand-in's record of the lit one.</summary>

@@ -11,7 +11,7 @@ namespace UnityEngine
 {
     public enum HideFlags { None = 0, HideAndDontSave = 61 }
     public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureFormat { ARGB32 = 5, RGBA32 = 4 }
+    public enum TextureFormat { ARGB32 = 5 }
 
     public class Object
     {
@@ -236,7 +236,7 @@ namespace UnityEngine
         public Quaternion localRotation = Quaternion.identity;
         public Vector3 localScale = Vector3.one;
 
-        public Transform parent { get => _parent; set => SetParent(value); }
+        public Transform parent => _parent;
 
         public void SetParent(Transform parent, bool worldPositionStays = true)
         {
@@ -260,7 +260,7 @@ namespace UnityEngine
             set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
 
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value.x, value.y, value.z); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
 
         public Vector3 TransformPoint(Vector3 p)
