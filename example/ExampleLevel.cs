@@ -1,6 +1,7 @@
 // The host's part: loads SoloHUD the way BepInEx does, and builds a small level of the game and its
 // settings pages through the stand-ins in stubs/.
 using System.Collections.Generic;
+using System.Linq;
 using BepInEx;
 using TMPro;
 using UnityEngine;
@@ -168,6 +169,20 @@ public sealed class ExampleLevel
         Object.DestroyImmediate(page);
         Menus.currentMenuPage = null;
     }
+
+    /// <summary>The headings and rows SoloHUD added to a settings page, top to bottom.</summary>
+    public static Transform[] HudRows(GameObject page) =>
+        page.GetComponentsInChildren<Transform>(true).Where(t => t.name.StartsWith("SoloHUD")).ToArray();
+
+    public static Transform HudRow(GameObject page, string caption) => HudRows(page).First(r => Caption(r) == caption);
+
+    /// <summary>A row's caption as shown: a slider's name text, else the row's first text.</summary>
+    public static string Caption(Transform row) =>
+        row.GetComponent<MenuSlider>()?.elementNameText.text ?? row.GetComponentsInChildren<TextMeshProUGUI>(true)[0].text;
+
+    /// <summary>Clicks the row's button of that name, as the player does.</summary>
+    public static void Click(Transform row, string button) =>
+        row.GetComponentsInChildren<MenuButton>(true).First(b => b.name == button).button.onClick.Invoke();
 
     private GameObject Page(string name, out Transform box)
     {

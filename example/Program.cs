@@ -107,7 +107,7 @@ void Step(int frames, string title)
 // Each row this mod added to the page: its caption and the value it shows.
 void Rows(GameObject page)
 {
-    foreach (Transform row in page.GetComponentsInChildren<Transform>(true).Where(t => t.name.StartsWith("SoloHUD")))
+    foreach (Transform row in ExampleLevel.HudRows(page))
     {
         var slider = row.GetComponent<MenuSlider>();
         var two = row.GetComponent<MenuTwoOptions>();
@@ -115,16 +115,10 @@ void Rows(GameObject page)
         string value = slider != null ? slider.segmentText.text
             : two != null ? (two.selectedOption == 1 ? two.option1TextMesh : two.option2TextMesh).text
             : big != null ? big.menuButton.buttonText.text : "";
-        Console.WriteLine($"    row: {Plain(Caption(row))} {value}");
+        Console.WriteLine($"    row: {Plain(ExampleLevel.Caption(row))} {value}");
     }
 }
 
-string Caption(Transform row) => row.GetComponent<MenuSlider>()?.elementNameText.text ?? row.GetComponentsInChildren<TextMeshProUGUI>(true)[0].text;
-
-void Click(GameObject page, string caption, string button)
-{
-    Transform row = page.GetComponentsInChildren<Transform>(true).First(t => t.name.StartsWith("SoloHUD") && Caption(t) == caption);
-    row.GetComponentsInChildren<MenuButton>(true).First(b => b.name == button).button.onClick.Invoke();
-}
+void Click(GameObject page, string caption, string button) => ExampleLevel.Click(ExampleLevel.HudRow(page, caption), button);
 
 static string Plain(string text) => Regex.Replace(text, "<[^>]*>", "");

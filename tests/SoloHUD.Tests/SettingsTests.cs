@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using Example;
 using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -10,16 +11,10 @@ namespace SoloHUD.Tests;
 
 public class SettingsTests
 {
-    private static Transform[] Rows(GameObject page) =>
-        page.GetComponentsInChildren<Transform>(true).Where(t => t.name.StartsWith("SoloHUD")).ToArray();
-
-    private static string Caption(Transform row) =>
-        row.GetComponent<MenuSlider>()?.elementNameText.text ?? row.GetComponentsInChildren<TextMeshProUGUI>(true)[0].text;
-
-    private static Transform Row(GameObject page, string caption) => Rows(page).First(r => Caption(r) == caption);
-
-    private static void Click(Transform row, string button) =>
-        row.GetComponentsInChildren<MenuButton>(true).First(b => b.name == button).button.onClick.Invoke();
+    private static Transform[] Rows(GameObject page) => ExampleLevel.HudRows(page);
+    private static string Caption(Transform row) => ExampleLevel.Caption(row);
+    private static Transform Row(GameObject page, string caption) => ExampleLevel.HudRow(page, caption);
+    private static void Click(Transform row, string button) => ExampleLevel.Click(row, button);
 
     [Fact]
     public void GameplayPageGetsTheHudHeadingsToggleAndSliderRowsOnce()
