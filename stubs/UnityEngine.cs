@@ -27,7 +27,6 @@ namespace UnityEngine
         /// <summary>As in Unity, a destroyed object compares equal to null.</summary>
         public static bool operator ==(Object a, Object b) => IsNull(a) ? IsNull(b) : !IsNull(b) && ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !IsNull(o);
         private static bool IsNull(Object o) => ReferenceEquals(o, null) || o._destroyed;
 
         public static void DestroyImmediate(Object o)
