@@ -264,7 +264,8 @@ internal static class HudController
                 if (rt != null)
                 {
                     // Keep an instance of the live display material for the
-                    // map-screen look.
+                    // map-screen look, destroying the one kept before.
+                    if (_mapMat != null) UnityEngine.Object.DestroyImmediate(_mapMat);
                     _mapMat = UnityEngine.Object.Instantiate(displayMat);
                     _mapMat.hideFlags = HideFlags.HideAndDontSave;
                     _mapTexIsFallback = false;

@@ -29,6 +29,8 @@ internal sealed class HudKeyRow : MonoBehaviour
     /// Starts empty rather than null so Update's loop is harmless before Bind runs.
     /// </summary>
     private TextMeshProUGUI[] _titles = new TextMeshProUGUI[0];
+    /// <summary>The row capturing a key, if any: a click on another row ends its capture.</summary>
+    private static HudKeyRow _capturingRow;
 
     public void Bind(MenuBigButton big, ConfigEntry<Key> entry, string title)
     {
@@ -49,6 +51,8 @@ internal sealed class HudKeyRow : MonoBehaviour
         // A second click while already capturing is ignored, so the arming time is not pushed
         // back.
         if (_capturing) return;
+        if (_capturingRow != null && _capturingRow._capturing) _capturingRow.Finish();
+        _capturingRow = this;
         _capturing = true;
         _armedAt = Time.unscaledTime;
         if (_big != null) _big.state = MenuBigButton.State.Hover;
