@@ -1,5 +1,3 @@
-using UnityEngine;
-
 namespace SoloHUD
 {
     /// <summary>One level's worth of monster data, captured once per refresh.</summary>

@@ -1,11 +1,7 @@
-using System;
-using System.Linq;
-using System.Reflection;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using UnityEngine;
 using UnityEngine.InputSystem;
 
 namespace SoloHUD;
