@@ -153,10 +153,9 @@ internal static class HudController
 
         Key key = Plugin.MonsterListKey.Value;
         var control = key != Key.None ? keyboard[key] : null;
-        bool down = control != null && control.isPressed;
 
         // No edge detection here: the popup is shown for exactly as long as the key is held.
-        _fullListHeld = down;
+        _fullListHeld = control != null && control.isPressed;
     }
 
     // ------------------------------------------------------------------

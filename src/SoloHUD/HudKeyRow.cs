@@ -34,12 +34,12 @@ internal sealed class HudKeyRow : MonoBehaviour
 
     public void Bind(MenuBigButton big, ConfigEntry<Key> entry, string title)
     {
-        _big = big; _entry = entry; _title = title;
+        _big = big; _entry = entry;
 
         // Translate the title, remembering every text object except the key readout so the
         // clone's own key value is left alone.
         var keyText = big.menuButton != null ? big.menuButton.buttonText : null;
-        _title = SoloShared.Loc.T(_title);
+        _title = SoloShared.Loc.T(title);
         _titles = big.GetComponentsInChildren<TextMeshProUGUI>(true)
                      .Where(t => t != null && t != keyText).ToArray();
 
