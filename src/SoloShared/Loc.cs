@@ -67,7 +67,7 @@ public static class Loc
             File.AppendAllLines(DumpPath, _pending.Select(l => l + "=" + l));
             _pending.Clear();
         }
-        if (Picked() != _loaded) Load();
+        if (Picked(Language()) != _loaded) Load();
     }
 
     private static string Language()
@@ -76,17 +76,14 @@ public static class Loc
         return File.Exists(pick) ? File.ReadAllText(pick).Trim() : "";
     }
 
-    private static string Picked()
-    {
-        string language = Language();
-        return language + "|" + File.GetLastWriteTimeUtc(Path.Combine(_langDir, language + ".txt")).Ticks;
-    }
+    private static string Picked(string language) =>
+        language + "|" + File.GetLastWriteTimeUtc(Path.Combine(_langDir, language + ".txt")).Ticks;
 
     private static void Load()
     {
         _lines.Clear();
-        _loaded = Picked();
         string language = Language();
+        _loaded = Picked(language);
         if (language.Length == 0) return;
         string file = Path.Combine(_langDir, language + ".txt");
         if (!File.Exists(file))
